@@ -25,7 +25,7 @@ namespace MailBee
 
     public enum AuthenticationMethods { Auto, SaslPlain, SaslLogin, SaslCramMD5, SaslNtlm, SaslDigestMD5 }
 
-    public enum AuthenticationOptions { None, PreferSimpleMethods }
+    public enum AuthenticationOptions { PreferSimpleMethods = 1 }
 
     /// <summary>
     /// Why a message was not sent: the server's message, and its reply code as ErrorCode.

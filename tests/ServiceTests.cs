@@ -35,7 +35,7 @@ namespace DorveVio.Tests
 
         private readonly string work = Directory.CreateTempSubdirectory("dorvevio").FullName;
         private readonly Dictionary<string, string> replaced = new Dictionary<string, string>();
-        private readonly List<Receiver> receivers = new List<Receiver>();
+        private Receiver server;
         private string Queue => Path.Combine(work, "queue");
         private string Failed => Path.Combine(work, "failed");
         private string Log => Path.Combine(work, "log.txt");
@@ -50,14 +50,14 @@ namespace DorveVio.Tests
         [InlineData("Renamed Queue", "/usr/share/DorveVio/VeltaRa Solutions Mass Mailing News")]
         public void RelaysQueuedMessagesAndLeavesOtherFiles(string serviceName, string settingsDir)
         {
-            Receiver server = StartServer();
+            StartServer();
             if (serviceName != null)
                 Place(NameFile, serviceName + "\n");
             QueueMessage("a.eml", "alice@example.com", "First");
             QueueMessage("b.eml", "bob@example.com, Carol <carol@example.com>", "Second");
             File.WriteAllText(Path.Combine(Queue, "notes.txt"), "not mail");
 
-            StartService(server, "", "", settingsDir);
+            StartService("", "", settingsDir);
 
             WaitFor(() => server.Received.Count == 2);
             Assert.Contains(server.Received, m => m.StartsWith("alice@example.com\n") && m.Contains("Subject: First"));
@@ -68,10 +68,10 @@ namespace DorveVio.Tests
         [Fact]
         public void RefusedMessageIsLoggedAndSavedAsFailed()
         {
-            Receiver server = StartServer();
+            StartServer();
             QueueMessage("bad.eml", "refused@example.com", "Refused");
 
-            StartService(server, "", "");
+            StartService("", "");
 
             string failed = Path.Combine(Failed, "bad.failed");
             WaitFor(() => File.Exists(failed));
@@ -89,11 +89,11 @@ namespace DorveVio.Tests
         [InlineData("wrong", true, false)]
         public void AuthenticatedRelayUsesStoredPassword(string password, bool encrypted, bool accepted)
         {
-            Receiver server = StartServer(user: "mailer", password: "s3cret");
+            StartServer(user: "mailer", password: "s3cret");
             QueueMessage("auth.eml", "alice@example.com", "Authenticated");
             string stored = encrypted ? Run("openssl", "enc -aes-256-cbc -pbkdf2 -a -A -pass pass:YOUR_PASSWORD_DECRYPTION_KEY", password) : password;
 
-            StartService(server, "", "<SMTPServerRequiredAuthentication>true</SMTPServerRequiredAuthentication>"
+            StartService("", "<SMTPServerRequiredAuthentication>true</SMTPServerRequiredAuthentication>"
                 + "<UserName>mailer</UserName><Password>" + stored + "</Password><AuthMethod>0</AuthMethod>");
 
             if (accepted)
@@ -112,11 +112,11 @@ namespace DorveVio.Tests
         [Fact]
         public void FreeEditionSendsOverTwoConnectionsAtMost()
         {
-            Receiver server = StartServer(holdMs: 400);
+            StartServer(holdMs: 400);
             for (int i = 0; i < 6; i++)
                 QueueMessage("m" + i + ".eml", "alice@example.com", "Message " + i);
 
-            StartService(server, "<MaxThreadCount>10</MaxThreadCount><SendsPerSession>10</SendsPerSession>", "");
+            StartService("<MaxThreadCount>10</MaxThreadCount><SendsPerSession>10</SendsPerSession>", "");
 
             WaitFor(() => server.Received.Count == 6);
             Assert.Equal(2, server.MostOpen);
@@ -138,14 +138,12 @@ namespace DorveVio.Tests
                 "From: sender@example.com\r\nTo: " + to + "\r\nSubject: " + subject + "\r\n\r\nHello.\r\n");
         }
 
-        private Receiver StartServer(string user = null, string password = null, int holdMs = 0)
+        private void StartServer(string user = null, string password = null, int holdMs = 0)
         {
-            Receiver receiver = new Receiver(user, password, holdMs);
-            receivers.Add(receiver);
-            return receiver;
+            server = new Receiver(user, password, holdMs);
         }
 
-        private void StartService(Receiver server, string settings, string smtpSettings, string settingsDir = SettingsDir)
+        private void StartService(string settings, string smtpSettings, string settingsDir = SettingsDir)
         {
             Place(Path.Combine(settingsDir, "QUARITIXEmailQueueSetting.xml"), "<Settings><Setting><QueueDirPath>" + Queue
                 + "</QueueDirPath><QueueFailedDirPath>" + Failed + "</QueueFailedDirPath><EnableLogging>true</EnableLogging><LogFilePath>"
@@ -206,7 +204,7 @@ namespace DorveVio.Tests
                 else
                     File.WriteAllText(file.Key, file.Value);
             }
-            receivers.ForEach(r => r.Stop());
+            server?.Stop();
             Directory.Delete(work, true);
         }
 
