@@ -194,8 +194,7 @@ namespace MailBee.SmtpMail
         /// </summary>
         public void AddJob(string tag, string senderEmail, string recipients)
         {
-            MailMessage message = new MailMessage();
-            message.Mime = Message.Mime;
+            MailMessage message = new MailMessage { Mime = Message.Mime };
             IEnumerable<MailboxAddress> to = recipients != null ? InternetAddressList.Parse(recipients).Mailboxes
                 : message.Mime.To.Mailboxes.Concat(message.Mime.Cc.Mailboxes).Concat(message.Mime.Bcc.Mailboxes);
             jobs.Enqueue(new Job { Tag = tag, Sender = senderEmail, Message = message, Recipients = to.ToList() });
