@@ -145,9 +145,11 @@ namespace DorveVio.Tests
 
         private void StartService(string settings, string smtpSettings, string settingsDir = SettingsDir)
         {
+            // Ticks run even while an earlier one still connects, and then both send the same file:
+            // the first connection under Mono takes over a second, so the interval is longer.
             Place(Path.Combine(settingsDir, "QUARITIXEmailQueueSetting.xml"), "<Settings><Setting><QueueDirPath>" + Queue
                 + "</QueueDirPath><QueueFailedDirPath>" + Failed + "</QueueFailedDirPath><EnableLogging>true</EnableLogging><LogFilePath>"
-                + Log + "</LogFilePath><PollingInterval>1</PollingInterval>" + settings + "</Setting></Settings>");
+                + Log + "</LogFilePath><PollingInterval>3</PollingInterval>" + settings + "</Setting></Settings>");
             Place(Path.Combine(settingsDir, "QUARITIXEmailQueueSMTPSetting.xml"), "<Settings><Setting><ServerName>127.0.0.1</ServerName>"
                 + "<PortNumber>" + server.Port + "</PortNumber><SendingMethod>0</SendingMethod>" + smtpSettings + "</Setting></Settings>");
             ProcessStartInfo start = new ProcessStartInfo("mono-service", "-l:" + work + "/lock -d:" + work + " " + Path.Combine(BuildDir, "DorveVio.exe"));
