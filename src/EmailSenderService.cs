@@ -39,6 +39,7 @@ namespace DorveVio {
         private string UserName = "";
         private string Password = "";
         private System.Timers.Timer _timer = new System.Timers.Timer();
+        private int _ticking;
         
         
         public EmailSenderService()
@@ -207,8 +208,8 @@ namespace DorveVio {
             {
                 _timer.Interval = 5000;
             }
-            // Elapsed is raised on a thread-pool thread every interval, even while an earlier
-            // SendTheEmail call is still running.
+            // Elapsed is raised on a thread-pool thread every interval. timeElapsed skips a tick
+            // while an earlier SendTheEmail call is still running.
             _timer.Elapsed += new System.Timers.ElapsedEventHandler(this.timeElapsed);
             _timer.Start();
             
@@ -257,6 +258,8 @@ namespace DorveVio {
         /// </summary>
         private void timeElapsed(object sender, System.Timers.ElapsedEventArgs args)
         {
+            if (System.Threading.Interlocked.Exchange(ref _ticking, 1) == 1)
+                return;
             try
             {
                 this.SendTheEmail();
@@ -266,11 +269,15 @@ namespace DorveVio {
                 ServiceController controller = new ServiceController(this.ServiceName);
                 controller.Stop();
             }
+            finally
+            {
+                System.Threading.Interlocked.Exchange(ref _ticking, 0);
+            }
         }
 
         /// <summary>
-        /// Each tick queues every .eml file in the queue folder and starts sending without waiting
-        /// for the result.
+        /// Each tick queues every .eml file in the queue folder that loads as a message and starts
+        /// sending without waiting for the result.
         /// </summary>
         private void SendTheEmail() {
             try {
@@ -371,7 +378,16 @@ namespace DorveVio {
                     // folder.
                     if (fi.Extension.ToLower() == ".eml")
                     {
-                        SMTPClient.Message.LoadMessage(emlfile);
+                        // A file that can't be loaded, for example one still being written,
+                        // stays in the folder for a later tick.
+                        try
+                        {
+                            SMTPClient.Message.LoadMessage(emlfile);
+                        }
+                        catch
+                        {
+                            continue;
+                        }
                         // The file path is passed as the job tag. mail_MessageNotSent reads it
                         // back to name the .failed copy.
                         SMTPClient.AddJob(emlfile, SMTPClient.Message.From.Email, null);

@@ -67,6 +67,7 @@ namespace MailBee.Mime
     public class MailMessage
     {
         internal MimeMessage Mime = new MimeMessage();
+        private bool noXMailer;
 
         public EmailAddress From
         {
@@ -77,12 +78,13 @@ namespace MailBee.Mime
             }
         }
 
-        // Null removes the X-Mailer header.
+        // Null removes the X-Mailer header, also from the messages loaded after.
         public string XMailer
         {
             get { return Mime.Headers[HeaderId.XMailer]; }
             set
             {
+                noXMailer = value == null;
                 if (value == null)
                     Mime.Headers.Remove(HeaderId.XMailer);
                 else
@@ -94,6 +96,8 @@ namespace MailBee.Mime
         public void LoadMessage(string path)
         {
             Mime = MimeMessage.Load(path);
+            if (noXMailer)
+                Mime.Headers.Remove(HeaderId.XMailer);
         }
 
         public void SaveMessage(string path)

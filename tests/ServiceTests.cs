@@ -50,19 +50,23 @@ namespace DorveVio.Tests
         [InlineData("Renamed Queue", "/usr/share/DorveVio/VeltaRa Solutions Mass Mailing News")]
         public void RelaysQueuedMessagesAndLeavesOtherFiles(string serviceName, string settingsDir)
         {
-            StartServer();
+            // The server greets late, so that the next ticks come while the first still connects.
+            StartServer(greetMs: 2500);
             if (serviceName != null)
                 Place(NameFile, serviceName + "\n");
             QueueMessage("a.eml", "alice@example.com", "First");
             QueueMessage("b.eml", "bob@example.com, Carol <carol@example.com>", "Second");
+            File.WriteAllText(Path.Combine(Queue, "empty.eml"), "");
             File.WriteAllText(Path.Combine(Queue, "notes.txt"), "not mail");
 
             StartService("", "", settingsDir);
 
-            WaitFor(() => server.Received.Count == 2);
+            WaitFor(() => server.Received.Count >= 2);
+            Thread.Sleep(1000);
+            Assert.Equal(2, server.Received.Count);
             Assert.Contains(server.Received, m => m.StartsWith("alice@example.com\n") && m.Contains("Subject: First"));
             Assert.Contains(server.Received, m => m.StartsWith("bob@example.com,carol@example.com\n") && m.Contains("Subject: Second"));
-            Assert.Equal(new[] { "notes.txt" }, Directory.GetFiles(Queue).Select(Path.GetFileName));
+            Assert.Equal(new[] { "empty.eml", "notes.txt" }, Directory.GetFiles(Queue).Select(Path.GetFileName).OrderBy(name => name));
         }
 
         [Fact]
@@ -138,18 +142,16 @@ namespace DorveVio.Tests
                 "From: sender@example.com\r\nTo: " + to + "\r\nSubject: " + subject + "\r\n\r\nHello.\r\n");
         }
 
-        private void StartServer(string user = null, string password = null, int holdMs = 0)
+        private void StartServer(string user = null, string password = null, int holdMs = 0, int greetMs = 0)
         {
-            server = new Receiver(user, password, holdMs);
+            server = new Receiver(user, password, holdMs, greetMs);
         }
 
         private void StartService(string settings, string smtpSettings, string settingsDir = SettingsDir)
         {
-            // Ticks run even while an earlier one still connects, and then both send the same file:
-            // the first connection under Mono takes over a second, so the interval is longer.
             Place(Path.Combine(settingsDir, "QUARITIXEmailQueueSetting.xml"), "<Settings><Setting><QueueDirPath>" + Queue
                 + "</QueueDirPath><QueueFailedDirPath>" + Failed + "</QueueFailedDirPath><EnableLogging>true</EnableLogging><LogFilePath>"
-                + Log + "</LogFilePath><PollingInterval>3</PollingInterval>" + settings + "</Setting></Settings>");
+                + Log + "</LogFilePath><PollingInterval>1</PollingInterval>" + settings + "</Setting></Settings>");
             Place(Path.Combine(settingsDir, "QUARITIXEmailQueueSMTPSetting.xml"), "<Settings><Setting><ServerName>127.0.0.1</ServerName>"
                 + "<PortNumber>" + server.Port + "</PortNumber><SendingMethod>0</SendingMethod>" + smtpSettings + "</Setting></Settings>");
             ProcessStartInfo start = new ProcessStartInfo("mono-service", "-l:" + work + "/lock -d:" + work + " " + Path.Combine(BuildDir, "DorveVio.exe"));
@@ -212,15 +214,17 @@ namespace DorveVio.Tests
 
         /// <summary>
         /// An SMTP server on 127.0.0.1 that refuses the recipient "refused", requires a login when
-        /// given a user, holds each message holdMs and counts the sessions open at once.
+        /// given a user, greets no session before greetMs after the first, holds each message
+        /// holdMs and counts the sessions open at once.
         /// </summary>
         private sealed class Receiver : MessageStore
         {
             private readonly CancellationTokenSource stop = new CancellationTokenSource();
             private readonly int holdMs;
             private int open;
+            private DateTime greetAt;
 
-            public Receiver(string user, string password, int holdMs)
+            public Receiver(string user, string password, int holdMs, int greetMs)
             {
                 this.holdMs = holdMs;
                 TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
@@ -239,7 +243,15 @@ namespace DorveVio.Tests
                     Interlocked.Increment(ref Sessions);
                     int now = Interlocked.Increment(ref open);
                     lock (stop)
+                    {
                         MostOpen = Math.Max(MostOpen, now);
+                        if (greetAt == default)
+                            greetAt = DateTime.UtcNow.AddMilliseconds(greetMs);
+                    }
+                    // Raised before the greeting, on the loop that accepts the connections.
+                    TimeSpan wait = greetAt - DateTime.UtcNow;
+                    if (wait > TimeSpan.Zero)
+                        Thread.Sleep(wait);
                 };
                 server.SessionCompleted += (sender, e) => Interlocked.Decrement(ref open);
                 server.StartAsync(stop.Token);
