@@ -23,9 +23,9 @@ namespace DorveVio
                     allArgs += " " + ag;
                 }
                 string[] spltArgs = allArgs.Trim().Split(',' , ';');
-                allArgs = spltArgs[0].ToString();
+                allArgs = spltArgs[0];
                 if (spltArgs.Length > 1) {
-                    Program.serviceName = spltArgs[1].ToString();
+                    Program.serviceName = spltArgs[1];
                 }
             }
             
