@@ -18,14 +18,14 @@ namespace DorveVio
             serviceName = "";
             if (args != null)
             {
-                foreach (string ag in args)
+                foreach (string arg in args)
                 {
-                    allArgs += " " + ag;
+                    allArgs += " " + arg;
                 }
-                string[] spltArgs = allArgs.Trim().Split(',' , ';');
-                allArgs = spltArgs[0];
-                if (spltArgs.Length > 1) {
-                    Program.serviceName = spltArgs[1];
+                string[] splitArgs = allArgs.Trim().Split(',' , ';');
+                allArgs = splitArgs[0];
+                if (splitArgs.Length > 1) {
+                    Program.serviceName = splitArgs[1];
                 }
             }
             
