@@ -369,9 +369,9 @@ namespace DorveVio {
 
                 // The folder is listed again so that files arriving after the first check are
                 // included.
-                string[] arrayOfAllEmlFiles = Directory.GetFiles(@QueueDirPath);
+                string[] arrayOfAllFiles = Directory.GetFiles(@QueueDirPath);
 
-                foreach ( string emlfile in arrayOfAllEmlFiles)
+                foreach ( string emlfile in arrayOfAllFiles)
                 {
                     FileInfo fi = new FileInfo(emlfile);
                     // The extension check ignores case. Files with other extensions stay in the
@@ -418,10 +418,10 @@ namespace DorveVio {
         /// <summary>
         /// Maps 0 to 5 to a specific method. Any other value uses Auto.
         /// </summary>
-        private MailBee.AuthenticationMethods GetAuthenticationMethod(int sendMethodID)
+        private MailBee.AuthenticationMethods GetAuthenticationMethod(int authMethodID)
        {
            MailBee.AuthenticationMethods sMethod = MailBee.AuthenticationMethods.Auto;
-            switch (sendMethodID)
+            switch (authMethodID)
             {
                     
                 case 0:
@@ -450,29 +450,29 @@ namespace DorveVio {
                
         }
 
-        private MailBee.Security.SecurityProtocol GetSSLProtocol(int sendMethodID)
+        private MailBee.Security.SecurityProtocol GetSSLProtocol(int sslProtocolID)
         {
-            MailBee.Security.SecurityProtocol sMethod = MailBee.Security.SecurityProtocol.Auto;
-            switch (sendMethodID)
+            MailBee.Security.SecurityProtocol sProtocol = MailBee.Security.SecurityProtocol.Auto;
+            switch (sslProtocolID)
             {
                     
                 case 0:
-                    sMethod = MailBee.Security.SecurityProtocol.Auto;
+                    sProtocol = MailBee.Security.SecurityProtocol.Auto;
                     break;
                 case 1:
-                    sMethod = MailBee.Security.SecurityProtocol.Ssl2;
+                    sProtocol = MailBee.Security.SecurityProtocol.Ssl2;
                     break;
                 case 2:
-                    sMethod = MailBee.Security.SecurityProtocol.Ssl3;
+                    sProtocol = MailBee.Security.SecurityProtocol.Ssl3;
                     break;
                 case 3:
-                    sMethod = MailBee.Security.SecurityProtocol.Tls1;
+                    sProtocol = MailBee.Security.SecurityProtocol.Tls1;
                     break;
                 default:
-                    sMethod = MailBee.Security.SecurityProtocol.Auto;
+                    sProtocol = MailBee.Security.SecurityProtocol.Auto;
                     break;
             }
-            return sMethod;
+            return sProtocol;
                
         }
 
